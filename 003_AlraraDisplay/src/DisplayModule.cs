@@ -217,7 +217,7 @@ public sealed partial class DisplayModule : IPhoneLinkModule, IPhoneLinkMessageH
                 s.Mode = DisplayMode.Extend;
                 s.Reason = null;
                 s.ScalePercent = Arrangement.ScaleFromDpi(r.Dpi);
-                s.Mapper = new CoordinateMapper(r.Width, r.Height, s.Monitor.Bounds, mirror: false);
+                s.Mapper = new CoordinateMapper(r.Width, r.Height, s.Monitor.Bounds, letterbox: false);
                 return;
             }
             // Decide once, clearly: no second chance for extend, the user picks again from the PC.
@@ -238,7 +238,7 @@ public sealed partial class DisplayModule : IPhoneLinkModule, IPhoneLinkMessageH
         // the peer.
         if (r.Mode == DisplayMode.Mirror) s.Driver = DriverWire(_vdc.Driver);
         // With no primary monitor found the mapper assumes a 1920x1080 desktop at the origin.
-        s.Mapper = new CoordinateMapper(r.Width, r.Height, s.Monitor?.Bounds ?? new PixelRect(0, 0, 1920, 1080), mirror: true);
+        s.Mapper = new CoordinateMapper(r.Width, r.Height, s.Monitor?.Bounds ?? new PixelRect(0, 0, 1920, 1080), letterbox: true);
     }
 
     /// <summary>Same geometry up to the scale: re-attaching a display that is already at this size would
@@ -289,7 +289,7 @@ public sealed partial class DisplayModule : IPhoneLinkModule, IPhoneLinkMessageH
                 if (s.Monitor != null && Monitors.ByDevice(s.Monitor.DeviceName) is { } nm)
                 {
                     s.Monitor = nm;
-                    s.Mapper = new CoordinateMapper(next.Width, next.Height, nm.Bounds, mirror: false);
+                    s.Mapper = new CoordinateMapper(next.Width, next.Height, nm.Bounds, letterbox: false);
                 }
             }
             if (enc)

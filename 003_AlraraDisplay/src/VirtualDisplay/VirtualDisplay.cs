@@ -270,7 +270,7 @@ public sealed class WindowsDisplayEnvironment : IDisplayEnvironment
     public int CountWindowsOn(string gdiName) => Alrara.Display.VirtualDisplay.Monitors.CountWindowsOn(gdiName);
 }
 
-public sealed record AttachResult(DriverState Driver, MonitorDesc? Monitor, string? Error)
+public sealed record AttachResult(DriverState Driver, MonitorDesc? Monitor, string? Error = null)
 {
     public bool Ok => Monitor != null;
     /// <summary>
