@@ -67,6 +67,7 @@ public sealed class VirtualDisplayStandIn(DriverState driver = DriverState.Enabl
 
     public string Name => "stand-in";
 
+    // The helper service answers "status" whatever state the driver is in.
     public Task<bool> IsAvailableAsync(CancellationToken ct) => Task.FromResult(true);
 
     public Task WriteSettingsAsync(int w, int h, int hz, CancellationToken ct)
