@@ -180,13 +180,13 @@ public sealed class AlraraService : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        // Quit and OnExit both call this; the second call finds the work done.
-        if (_cts.IsCancellationRequested) return;
+        // Quit and OnExit both call this; the second call finds the work done. A second instance never started.
+        if (_cts.IsCancellationRequested || Display == null) return;
         _cts.Cancel();
         // The USB loop ends at its next pause. ConfigureAwait(false): App.OnExit waits on this from the UI thread.
         if (Link != null) await Link.DisposeAsync().ConfigureAwait(false);
         // Detaches a virtual monitor still showing, so none is left behind.
-        Display?.Dispose();
+        Display.Dispose();
         PhoneLinkLog.Info("Alrara stopped");
     }
 }
