@@ -393,7 +393,12 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     {
         await using var owned = conn.ConfigureAwait(false);
         var ch = open.TryGetProperty("ch", out var c) && c.ValueKind == JsonValueKind.String ? c.GetString()! : "";
-        if (!_peers.TryGetValue(conn.RemoteFingerprint, out var peer) || !peer.IsConnected)
+        // A tablet may open a channel as soon as it reads the hello or pair.ok, a moment before the PC
+        // has registered it as a peer: give that a short while.
+        PeerContext? peer = null;
+        for (int wait = 0; wait < 20 && !(_peers.TryGetValue(conn.RemoteFingerprint, out peer) && peer.IsConnected); wait++)
+            await Task.Delay(100, _stop.Token).ConfigureAwait(false);
+        if (peer is not { IsConnected: true })
         {
             PhoneLinkLog.Warn($"link: channel {ch} from a device that is not a connected peer");
             return;
