@@ -58,17 +58,16 @@ public sealed class LinkTests : IAsyncLifetime
     private Task<PhoneLinkClientSession> Connect() =>
         PhoneLinkClient.ConnectAsync("127.0.0.1", _host!.Port, _tablet, "Tab", "T1", ct: _cts.Token);
 
-    private static string ProofFor(PhoneLinkClientSession s, DeviceIdentity tablet) => PhoneLinkCrypto.Proof(
-        PhoneLinkCrypto.PairingCode(s.Nonce, s.PcNonce, tablet.Fingerprint, s.Connection.RemoteFingerprint), s.Nonce, s.PcNonce);
-
     private Task<JsonElement> WaitFor(PhoneLinkClientSession s, string type) =>
         PhoneLinkClient.WaitForAsync(s.Connection, t => t == type || t == "pair.failed", _cts.Token);
 
-    /// <summary>Pairs the tablet and returns its live session.</summary>
+    /// <summary>Pairs the tablet with the code the PC shows and returns its live session.</summary>
     private async Task<PhoneLinkClientSession> Pair()
     {
+        var code = New<string>();
+        _host!.PairingRequested += r => code.TrySetResult(r.Code);
         var s = await Connect();
-        await s.Connection.SendJsonAsync(new { t = "pair.confirm", proof = ProofFor(s, _tablet) });
+        await s.Connection.SendJsonAsync(new { t = "pair.confirm", proof = PhoneLinkCrypto.Proof(await code.Task.WaitAsync(_cts.Token), s.Nonce, s.PcNonce) });
         Assert.Equal("pair.ok", LinkConnection.TypeOf(await WaitFor(s, "pair.ok")));
         return s;
     }
@@ -88,10 +87,9 @@ public sealed class LinkTests : IAsyncLifetime
         var s = await Connect();
         Assert.False(s.PcHello.GetProperty("paired").GetBoolean());
         Assert.Equal(1, s.PcHello.GetProperty("caps").GetProperty("display").GetInt32());
-        // The tablet derives the same code the PC shows.
-        var code = PhoneLinkCrypto.PairingCode(s.Nonce, s.PcNonce, _tablet.Fingerprint, s.Connection.RemoteFingerprint);
+        // The user reads the code on the PC and types it on the tablet.
+        var code = (await asked.Task.WaitAsync(_cts.Token)).Code;
         Assert.Matches("^[0-9]{6}$", code);
-        Assert.Equal(code, (await asked.Task.WaitAsync(_cts.Token)).Code);
         await s.Connection.SendJsonAsync(new { t = "pair.confirm", proof = PhoneLinkCrypto.Proof(code, s.Nonce, s.PcNonce) });
 
         Assert.Equal("pair.ok", LinkConnection.TypeOf(await WaitFor(s, "pair.ok")));

@@ -44,7 +44,6 @@ public sealed class LinkConnection : IAsyncDisposable
 
     public async Task SendAsync(FrameType type, ReadOnlyMemory<byte> payload, CancellationToken ct = default)
     {
-        if (payload.Length > MaxPayload) throw new IOException($"Frame of {payload.Length} bytes is over the limit");
         // One buffer per frame so the header and payload leave in the same TLS record.
         var buf = new byte[5 + payload.Length];
         buf[0] = (byte)type;
@@ -53,8 +52,9 @@ public sealed class LinkConnection : IAsyncDisposable
         await _sendGate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            await _stream.WriteAsync(buf, ct).ConfigureAwait(false);
-            await _stream.FlushAsync(ct).ConfigureAwait(false);
+            // The token ends only the wait: a frame cut off inside a TLS record would break the stream.
+            await _stream.WriteAsync(buf, CancellationToken.None).ConfigureAwait(false);
+            await _stream.FlushAsync(CancellationToken.None).ConfigureAwait(false);
         }
         // Callers treat a closed link as IOException.
         catch (ObjectDisposedException e) { throw new IOException("Link closed", e); }

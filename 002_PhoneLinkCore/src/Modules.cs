@@ -52,6 +52,10 @@ public sealed class PeerContext
     public long RttMicros { get; internal set; }
 
     internal LinkConnection Connection { get; }
+    /// <summary>The peer's open channels; its disconnect steps wait for them to end.</summary>
+    internal readonly List<Task> Channels = [];
+    /// <summary>Set once the disconnect steps have run and the channels have ended.</summary>
+    internal readonly TaskCompletionSource Ended = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public Task SendJsonAsync(object message) => Connection.SendJsonAsync(message);
 
@@ -68,18 +72,16 @@ public sealed class LinkChannel
 {
     private readonly LinkConnection _conn;
 
-    internal LinkChannel(string name, string? session, int? id, PeerContext peer, LinkConnection conn)
+    internal LinkChannel(string name, string? session, PeerContext peer, LinkConnection conn)
     {
         Name = name;
         Session = session;
-        Id = id;
         Peer = peer;
         _conn = conn;
     }
 
     public string Name { get; }
     public string? Session { get; }
-    public int? Id { get; }
     public PeerContext Peer { get; }
 
     public Task<LinkFrame?> ReadAsync(CancellationToken ct = default) => _conn.ReadAsync(ct);

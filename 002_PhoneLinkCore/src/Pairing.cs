@@ -4,7 +4,7 @@ namespace PhoneLink.Core;
 
 public enum PairingOutcome { Pending, Completed, Denied, WrongCode, TimedOut, Closed, Disconnected }
 
-/// <summary>An unpaired tablet asking to pair; the user compares <see cref="Code"/> with the one typed on the tablet.</summary>
+/// <summary>An unpaired tablet asking to pair; the PC shows <see cref="Code"/> and the user types it on the tablet.</summary>
 public sealed class PairingRequest
 {
     private readonly CancellationTokenSource _deny = new();

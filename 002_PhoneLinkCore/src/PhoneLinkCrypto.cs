@@ -8,18 +8,6 @@ public static class PhoneLinkCrypto
 {
     public static byte[] NewNonce() => RandomNumberGenerator.GetBytes(16);
 
-    /// <summary>
-    /// The 6-digit code both screens show. It binds both nonces and both certificates, so a
-    /// man in the middle (with other certificates) would see the codes differ.
-    /// </summary>
-    public static string PairingCode(byte[] tabletNonce, byte[] pcNonce, string tabletFingerprint, string pcFingerprint)
-    {
-        var mac = HMACSHA256.HashData(Concat(tabletNonce, pcNonce),
-            Encoding.UTF8.GetBytes(tabletFingerprint.ToLowerInvariant() + "|" + pcFingerprint.ToLowerInvariant()));
-        uint v = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(mac) % 1_000_000;
-        return v.ToString("D6");
-    }
-
     /// <summary>The tablet's proof that its user typed the code: HMAC-SHA256 keyed by the code over both nonces.</summary>
     public static string Proof(string code, byte[] tabletNonce, byte[] pcNonce) =>
         Base64Url.Encode(HMACSHA256.HashData(Encoding.UTF8.GetBytes(code), Concat(tabletNonce, pcNonce)));

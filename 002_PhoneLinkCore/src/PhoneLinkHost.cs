@@ -189,13 +189,10 @@ public sealed class PhoneLinkHost : IAsyncDisposable
                 default: PhoneLinkLog.Warn("link: unexpected first message " + LinkConnection.TypeOf(first)); break;
             }
         }
-        catch (Exception e) when (e is IOException or OperationCanceledException or JsonException
-                                      or System.Security.Authentication.AuthenticationException or FormatException
-                                      or KeyNotFoundException or InvalidOperationException)
+        catch (Exception e)
         {
             if (!ct.IsCancellationRequested) PhoneLinkLog.Info("link: connection ended: " + e.Message);
         }
-        catch (Exception e) { PhoneLinkLog.Error("link", e); }
         finally
         {
             if (conn != null && !handedOver) await conn.DisposeAsync().ConfigureAwait(false);
@@ -242,7 +239,8 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     /// <summary>One pairing attempt; true when the tablet is now pinned.</summary>
     private async Task<bool> PairAsync(LinkConnection conn, string fp, string name, byte[] tabletNonce, byte[] pcNonce, CancellationToken ct)
     {
-        var code = PhoneLinkCrypto.PairingCode(tabletNonce, pcNonce, fp, _o.Identity.Fingerprint);
+        // A fresh random code that only the PC shows: the proof then shows that the tablet's user read it.
+        var code = System.Security.Cryptography.RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
         var req = new PairingRequest(fp, name, code);
         PhoneLinkLog.Info($"link: pairing request from {name}");
         PairingRequested?.Invoke(req);
@@ -306,9 +304,11 @@ public sealed class PhoneLinkHost : IAsyncDisposable
 
     private async Task RunPeerAsync(LinkConnection conn, string fp, string name, LinkTransport transport, CancellationToken ct)
     {
+        // A reconnecting tablet replaces its stale link. The old link's disconnect steps run and its
+        // channels end first, so the modules see the new link only after the old one has gone.
+        if (_peers.TryGetValue(fp, out var stale)) { stale.Drop(); await stale.Ended.Task.WaitAsync(ct).ConfigureAwait(false); }
         var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var peer = new PeerContext(fp, name, transport, conn, cts);
-        // A reconnecting tablet replaces its stale link.
         _peers.AddOrUpdate(fp, peer, (_, old) => { old.Drop(); return peer; });
         PhoneLinkLog.Info($"link: {name} connected over {transport}");
         try
@@ -347,22 +347,21 @@ public sealed class PhoneLinkHost : IAsyncDisposable
                 catch (Exception e) { PhoneLinkLog.Error($"{m.CapabilityId}: peer disconnected", e); }
             }
             PeerDisconnected?.Invoke(peer);
+            Task[] channels;
+            lock (peer.Channels) channels = [.. peer.Channels];
+            try { await Task.WhenAll(channels).ConfigureAwait(false); } catch (Exception) { /* each channel logs its own end */ }
             cts.Dispose();
+            peer.Ended.TrySetResult();
         }
     }
 
     private async Task OnControlAsync(PeerContext peer, string type, JsonElement o)
     {
-        switch (type)
+        if (type == "pong")
         {
-            case "ping":
-                // The tablet measures its own round trip the same way.
-                await peer.Connection.SendJsonAsync(new { t = "pong", ts = o.TryGetProperty("ts", out var pts) ? (object)pts : null }).ConfigureAwait(false);
-                return;
-            case "pong":
-                if (o.TryGetProperty("ts", out var ts) && ts.TryGetInt64(out var sent))
-                    peer.RttMicros = Math.Max(1, NowMicros() - sent);
-                return;
+            if (o.TryGetProperty("ts", out var ts) && ts.TryGetInt64(out var sent))
+                peer.RttMicros = Math.Max(1, NowMicros() - sent);
+            return;
         }
         var handler = _o.Modules.FirstOrDefault(m => m is IPhoneLinkMessageHandler
                                                      && (type == m.CapabilityId || type.StartsWith(m.CapabilityId + ".", StringComparison.Ordinal)));
@@ -407,12 +406,13 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         var module = _o.Modules.FirstOrDefault(m => m.CapabilityId == cap);
         if (module is null) { PhoneLinkLog.Warn($"link: no module for channel {ch}"); return; }
         var session = open.TryGetProperty("session", out var s) && s.ValueKind == JsonValueKind.String ? s.GetString() : null;
-        int? id = open.TryGetProperty("id", out var i) && i.ValueKind == JsonValueKind.Number && i.TryGetInt32(out var iv) ? iv : null;
         // A module reading with its own token still sees the channel end when the peer goes.
         using var reg = peer.Token.Register(() => _ = conn.DisposeAsync().AsTask());
         try
         {
-            await module.OnChannelAsync(peer, new LinkChannel(ch, session, id, peer, conn), peer.Token).ConfigureAwait(false);
+            var run = module.OnChannelAsync(peer, new LinkChannel(ch, session, peer, conn), peer.Token);
+            lock (peer.Channels) peer.Channels.Add(run);
+            await run.ConfigureAwait(false);
         }
         catch (Exception e) when (e is IOException or OperationCanceledException) { /* channel or peer gone */ }
         catch (Exception e) { PhoneLinkLog.Error($"channel {ch}", e); }

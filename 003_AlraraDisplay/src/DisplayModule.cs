@@ -369,6 +369,8 @@ public sealed partial class DisplayModule : IPhoneLinkModule, IPhoneLinkMessageH
         s.ConfigSent = false;
         await EnsurePipelineAsync(s).ConfigureAwait(false);
 
+        try
+        {
         while (await ch.ReadAsync(ct).ConfigureAwait(false) is { } f)
         {
             if (f.Type != FrameType.Control) continue;
@@ -392,9 +394,10 @@ public sealed partial class DisplayModule : IPhoneLinkModule, IPhoneLinkMessageH
                     break;
             }
         }
+        }
         // Cleared only when this channel is still the one in use, so a newer channel is not
         // dropped.
-        if (_active?.Video == ch) _active.Video = null;
+        finally { if (_active?.Video == ch) _active.Video = null; }
     }
 
     private async Task RunInputChannelAsync(PeerContext peer, LinkChannel ch, CancellationToken ct)
@@ -622,6 +625,9 @@ public sealed partial class DisplayModule : IPhoneLinkModule, IPhoneLinkMessageH
 
     private async Task StopSessionAsync(Session s, bool notifyPeer, TimeSpan detachAfter)
     {
+        // A new display.start inside the grace window cancels the detach.
+        var grace = new CancellationTokenSource();
+        _pendingDetach = grace;
         // The monitor is kept here; detaching is decided below, after the grace window.
         await StopPipelineAsync(s, keepMonitor: true).ConfigureAwait(false);
         s.Status = DisplayStatus.Stopped;
@@ -636,9 +642,6 @@ public sealed partial class DisplayModule : IPhoneLinkModule, IPhoneLinkMessageH
         int windows;
         if (detachAfter > TimeSpan.Zero)
         {
-            // A new display.start inside the grace window cancels the detach.
-            var grace = new CancellationTokenSource();
-            _pendingDetach = grace;
             try { await Task.Delay(detachAfter, grace.Token).ConfigureAwait(false); }
             catch (OperationCanceledException) { return; }   // a new display.start arrived
         }

@@ -70,12 +70,12 @@ public partial class MainWindow : Window
             // Only clear the request if it is the one on screen; a finished older request must not
             // hide a newer one.
             if (ReferenceEquals(_pair, req)) _pair = null;
-            // Close the pairing window only when nothing else needs it open: the add-tablet QR
-            // screen and the always-open setting both keep it open.
-            if (!_showAdd && !App.PairingAlwaysOpen) link.PairingWindowOpen = false;
             // A completed pairing leaves the QR screen; a denied or failed one keeps it up so the
             // user can retry.
             if (req.Outcome == PairingOutcome.Completed) _showAdd = false;
+            // Close the pairing window only when nothing else needs it open: the add-tablet QR
+            // screen and the always-open setting both keep it open.
+            if (!_showAdd && !App.PairingAlwaysOpen) link.PairingWindowOpen = false;
             Refresh();
         });
         link.InviteChanged += _ => Dispatcher.BeginInvoke(RenderQr);
