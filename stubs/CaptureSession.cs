@@ -1,7 +1,7 @@
 // STAND-IN for the GPU desktop capture (DXGI duplication / Windows.Graphics.Capture) and the
 // hardware or software H.264 encoder, which this machine does not have. It is compiled into
 // Alrara.Display in their place. It captures nothing: a thread produces access units at the
-// requested rate, a keyframe first, then on RequestKeyframe() and every few seconds, each a single
+// requested rate, a keyframe first, then on RequestKeyframe(), each a single
 // Annex-B NAL (IDR, type 5, for keyframes; non-IDR slice, type 1, otherwise) of filler bytes sized
 // from the bitrate, framed with DisplayWire.VideoFramePayload. Stats are measured from what it
 // actually produced.
@@ -12,7 +12,6 @@ namespace Alrara.Display.Capture;
 
 public sealed class CaptureSession : IDisposable
 {
-    private const long KeyframeEveryMicros = 4_000_000;
     private static volatile string s_lastError = "";
 
     private readonly CaptureOptions _o;
@@ -61,7 +60,7 @@ public sealed class CaptureSession : IDisposable
         // The bitrate spread over the frames of a second; a keyframe is four times that.
         int frameBytes = Math.Max(64, (int)((long)_o.BitrateKbps * 1000 / 8 / _o.Fps));
         var rng = new Random();
-        long next = Clock.NowMicros(), lastKey = 0, windowStart = next, bytes = 0, encodeMicros = 0;
+        long next = Clock.NowMicros(), windowStart = next, bytes = 0, encodeMicros = 0;
         int frames = 0;
         while (!_stop.IsSet)
         {
@@ -71,8 +70,8 @@ public sealed class CaptureSession : IDisposable
             next = Math.Max(next + interval, now - interval);
 
             long pts = Clock.NowMicros();
-            bool key = _keyframeWanted || pts - lastKey >= KeyframeEveryMicros;
-            if (key) { _keyframeWanted = false; lastKey = pts; }
+            bool key = _keyframeWanted;
+            if (key) _keyframeWanted = false;
             var au = new byte[5 + (key ? 4 * frameBytes : frameBytes)];
             au[3] = 1;                                 // start code 00 00 00 01
             au[4] = key ? (byte)0x65 : (byte)0x41;     // nal_ref_idc 3 / 2, type 5 (IDR) / 1 (slice)
@@ -105,7 +104,6 @@ public sealed class CaptureSession : IDisposable
     public void Dispose()
     {
         _stop.Set();
-        // Disposed from its own frame callback, the thread ends by itself once the callback returns.
-        if (Thread.CurrentThread != _thread) _thread.Join();
+        _thread.Join();
     }
 }

@@ -3,8 +3,10 @@
 // example, not into Alrara.Display. A 1920x1080 primary \\.\DISPLAY1 at 0,0; ShowAsync, like the
 // service's "show", enables the device and adds the virtual monitor \\.\DISPLAY2 at the size last
 // written by WriteSettingsAsync; HideAsync, like "hide", removes it and disables the device;
-// SetModeAndPosition moves and resizes it. Driver is settable (Missing / Disabled / Enabled); with
-// no usable driver the control refuses commands as the service does.
+// SetModeAndPosition moves and resizes it. Driver is settable (Missing / Disabled / Enabled). Each
+// show, move and hide is passed to the user32 stand-in (stubs/user32.c), so Monitors.All, ByDevice
+// and Primary list the virtual monitor where this stand-in put it. It has no windows.
+using System.Runtime.InteropServices;
 using Alrara.Display.Input;
 
 namespace Alrara.Display.VirtualDisplay;
@@ -15,15 +17,10 @@ public sealed class VirtualDisplayStandIn(DriverState driver = DriverState.Enabl
 
     private readonly object _lock = new();
     private readonly MonitorDesc _primary = new(PrimaryName, new PixelRect(0, 0, 1920, 1080), true, 1);
-    private readonly Dictionary<string, int> _scales = new(StringComparer.OrdinalIgnoreCase);
-    private MonitorDesc? _virtual;
+    private MonitorDesc? _virtual = Listed(null);
     private (int W, int H, int Hz) _settings = (1920, 1080, 60);
 
     public DriverState Driver { get; set; } = driver;
-    /// <summary>What CountWindowsOn reports for the virtual monitor while it is shown.</summary>
-    public int WindowsOnVirtual { get; set; }
-    /// <summary>Scale percent per monitor, as last set by SetScale.</summary>
-    public IReadOnlyDictionary<string, int> Scales { get { lock (_lock) return new Dictionary<string, int>(_scales); } }
 
     // ---- IDisplayEnvironment ----
 
@@ -45,23 +42,16 @@ public sealed class VirtualDisplayStandIn(DriverState driver = DriverState.Enabl
         lock (_lock)
         {
             if (_virtual == null || !IsVirtual(gdiName)) return 87;   // ERROR_INVALID_PARAMETER
-            _virtual = _virtual with { Bounds = new PixelRect(x, y, w, h) };
+            _virtual = Listed(_virtual with { Bounds = new PixelRect(x, y, w, h) });
             _settings = (w, h, hz);
             return 0;
         }
     }
 
-    public bool SetScale(string gdiName, int percent)
-    {
-        lock (_lock)
-        {
-            if (!Monitors().Any(m => m.DeviceName.Equals(gdiName, StringComparison.OrdinalIgnoreCase))) return false;
-            _scales[gdiName] = percent;
-            return true;
-        }
-    }
+    public bool SetScale(string gdiName, int percent) =>
+        Monitors().Any(m => m.DeviceName.Equals(gdiName, StringComparison.OrdinalIgnoreCase));
 
-    public int CountWindowsOn(string gdiName) { lock (_lock) return _virtual != null && IsVirtual(gdiName) ? WindowsOnVirtual : 0; }
+    public int CountWindowsOn(string gdiName) => 0;
 
     // ---- IDeviceControl ----
 
@@ -72,7 +62,6 @@ public sealed class VirtualDisplayStandIn(DriverState driver = DriverState.Enabl
 
     public Task WriteSettingsAsync(int w, int h, int hz, CancellationToken ct)
     {
-        Usable();
         VddSettings.Build(w, h, hz);   // the same range check the real settings file gets
         lock (_lock) _settings = (w, h, hz);
         return Task.CompletedTask;
@@ -80,32 +69,32 @@ public sealed class VirtualDisplayStandIn(DriverState driver = DriverState.Enabl
 
     public Task ShowAsync(CancellationToken ct)
     {
-        Usable();
         lock (_lock)
         {
             Driver = DriverState.Enabled;
             // Windows puts a new monitor to the right of the primary until it is arranged.
-            _virtual = new MonitorDesc(VirtualName, new PixelRect(_primary.Bounds.Right, 0, _settings.W, _settings.H), false, 2);
+            _virtual = Listed(new MonitorDesc(VirtualName, new PixelRect(_primary.Bounds.Right, 0, _settings.W, _settings.H), false, 2));
         }
         return Task.CompletedTask;
     }
 
     public Task HideAsync(CancellationToken ct)
     {
-        Usable();
         lock (_lock)
         {
-            if (_virtual != null) _scales.Remove(_virtual.DeviceName);
-            _virtual = null;
+            _virtual = Listed(null);
             Driver = DriverState.Disabled;
         }
         return Task.CompletedTask;
     }
 
-    private void Usable()
+    [DllImport("user32.dll")] private static extern void StandInListVirtualMonitor(bool shown, int x, int y, int w, int h);
+
+    private static MonitorDesc? Listed(MonitorDesc? m)
     {
-        if (Driver is DriverState.Missing or DriverState.Unsupported or DriverState.Broken)
-            throw new InvalidOperationException("DisplayService: driver " + Driver.ToString().ToLowerInvariant());
+        var b = m?.Bounds ?? default;
+        StandInListVirtualMonitor(m != null, b.Left, b.Top, b.Width, b.Height);
+        return m;
     }
 
     private static bool IsVirtual(string gdiName) => gdiName.Equals(VirtualName, StringComparison.OrdinalIgnoreCase);

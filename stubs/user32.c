@@ -1,7 +1,9 @@
 /* Stand-in for user32.dll on Linux (built to libuser32.dll.so by stubs/user32.targets), so the
- * static calls Alrara.Display makes into user32 run here: one 1920x1080 primary monitor
- * "\\.\DISPLAY1" for EnumDisplayMonitors/GetMonitorInfoW (Monitors.Primary/ByDevice), and an
- * input desktop that always opens (SessionLock: the PC is unlocked). */
+ * static calls Alrara.Display makes into user32 run here: EnumDisplayMonitors/GetMonitorInfoW
+ * (Monitors.All/Primary/ByDevice) list the 1920x1080 primary monitor "\\.\DISPLAY1" and, while
+ * the display-layout stand-in (stubs/VirtualDisplayStandIn.cs) shows it, the virtual monitor
+ * "\\.\DISPLAY2" where that stand-in put it (it calls StandInListVirtualMonitor on each show,
+ * move and hide); and an input desktop that always opens (SessionLock: the PC is unlocked). */
 #include <stdint.h>
 #include <string.h>
 
@@ -15,25 +17,38 @@ typedef struct {                    /* MONITORINFOEXW */
 typedef int (*MONITORENUMPROC)(void *monitor, void *hdc, RECT *rect, intptr_t data);
 
 static const RECT primary = { 0, 0, 1920, 1080 };
+static RECT virtual_rect;
+static int virtual_shown;
 #define HMONITOR_PRIMARY ((void *)1)
+#define HMONITOR_VIRTUAL ((void *)2)
+
+/* Not a user32 export: the display-layout stand-in tells this one where the virtual monitor is. */
+void StandInListVirtualMonitor(int shown, int x, int y, int w, int h)
+{
+    RECT r = { x, y, x + w, y + h };
+    virtual_rect = r;
+    virtual_shown = shown;
+}
 
 int EnumDisplayMonitors(void *hdc, const RECT *clip, MONITORENUMPROC proc, intptr_t data)
 {
     RECT r = primary;
     (void)clip;
-    proc(HMONITOR_PRIMARY, hdc, &r, data);
+    if (!proc(HMONITOR_PRIMARY, hdc, &r, data)) return 1;
+    r = virtual_rect;
+    if (virtual_shown) proc(HMONITOR_VIRTUAL, hdc, &r, data);
     return 1;
 }
 
 int GetMonitorInfoW(void *monitor, MONITORINFOEXW *info)
 {
-    static const char name[] = "\\\\.\\DISPLAY1";
-    if (monitor != HMONITOR_PRIMARY || info->cbSize < 40) return 0;
-    info->rcMonitor = info->rcWork = primary;
-    info->dwFlags = 1;              /* MONITORINFOF_PRIMARY */
+    const char *name = monitor == HMONITOR_PRIMARY ? "\\\\.\\DISPLAY1" : "\\\\.\\DISPLAY2";
+    if (info->cbSize < 40 || !(monitor == HMONITOR_PRIMARY || (monitor == HMONITOR_VIRTUAL && virtual_shown))) return 0;
+    info->rcMonitor = info->rcWork = monitor == HMONITOR_PRIMARY ? primary : virtual_rect;
+    info->dwFlags = monitor == HMONITOR_PRIMARY;    /* MONITORINFOF_PRIMARY */
     if (info->cbSize >= sizeof(MONITORINFOEXW)) {
         memset(info->szDevice, 0, sizeof info->szDevice);
-        for (size_t i = 0; i < sizeof name - 1; i++) info->szDevice[i] = (uint16_t)name[i];
+        for (size_t i = 0; name[i]; i++) info->szDevice[i] = (uint16_t)name[i];
     }
     return 1;
 }

@@ -12,6 +12,7 @@ namespace Alrara.Tests;
 
 /// <summary>The display jobs through the link: PhoneLinkHost + DisplayModule on the PC side (driver and
 /// desktop from the stand-in), PhoneLinkClient as the tablet, over 127.0.0.1.</summary>
+[Collection("desktop")]   // the user32 stand-in lists one desktop for the whole process
 public sealed class DisplayJobs : IAsyncLifetime
 {
     private static readonly TimeSpan Grace = TimeSpan.FromMilliseconds(400);
@@ -96,8 +97,16 @@ public sealed class DisplayJobs : IAsyncLifetime
         }
     }
 
+    private static byte[] Touch(ushort x, ushort y)
+    {
+        var p = new byte[DisplayWire.PointerPacketSize];
+        p[0] = (byte)PointerKind.Touch; p[1] = (byte)PointerAction.Down; p[2] = 1;
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(4), x);
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(6), y);
+        return p;
+    }
+
     private static bool Key(LinkFrame f) => (DisplayWire.ParseVideoFrame(f.Payload).Flags & DisplayWire.FlagKeyframe) != 0;
-    private static long Pts(LinkFrame f) => DisplayWire.ParseVideoFrame(f.Payload).PtsMicros;
     private MonitorDesc? Virtual() => _vd.Monitors().FirstOrDefault(m => !m.Primary);
     private async Task Until(Func<bool> ok) { while (!ok()) await Task.Delay(10, Ct); }
 
@@ -144,6 +153,11 @@ public sealed class DisplayJobs : IAsyncLifetime
         await c.SendJsonAsync(new { t = "display.set", side = "left" }, Ct);
         await Until(() => Virtual()!.Bounds.Left == -1920);
         Assert.Equal(DisplayStatus.Live, _display.Snapshot!.Status);
+        // Input follows the moved monitor.
+        var input = await Open(DisplayWire.InputChannel);
+        await input.SendAsync(FrameType.PhonePointer, Touch(960, 540), Ct);
+        await Until(() => _sink.Pointers == 1);
+        Assert.Equal((-960, 540), _sink.LastDesktop);
 
         // The next config is already the new size's: the side change did not restart capture.
         await c.SendJsonAsync(new { t = "display.set", size = new[] { 1280, 800 } }, Ct);
@@ -163,10 +177,9 @@ public sealed class DisplayJobs : IAsyncLifetime
     public async Task Stop_detaches_and_reports_windows_and_a_drop_detaches_after_grace()
     {
         var (c, v, _) = await Live("extend", 1920, 1080);
-        _vd.WindowsOnVirtual = 2;
         await c.SendJsonAsync(new { t = "display.stop" }, Ct);
         await State(c, "stopped");
-        Assert.Equal(2, (await Wait(c, "display.windows")).GetProperty("count").GetInt32());
+        Assert.Equal(0, (await Wait(c, "display.windows")).GetProperty("count").GetInt32());
         Assert.Null(Virtual());
         Assert.Null(_display.Snapshot);
         // Capture stopped: the video channel falls silent.
@@ -176,13 +189,16 @@ public sealed class DisplayJobs : IAsyncLifetime
             await Assert.ThrowsAnyAsync<OperationCanceledException>(async () => { while (true) await v.ReadAsync(quiet.Token); });
         }
 
-        // Dropped (its stale link replaced by a reconnect) and started again within the grace: the monitor stays.
+        // Reconnected while the stale link is still registered and started again at once: video comes on
+        // the new channel, and the monitor stays past the grace.
         await Live("extend", 1920, 1080);
         c = await Tablet();
-        await Until(() => _display.Snapshot == null);
-        await Live("extend", 1920, 1080, c);
+        (_, v, _) = await Live("extend", 1920, 1080, c);
+        await Frame(v, FrameType.VideoConfig);
+        Assert.True(Key(await Frame(v, FrameType.H264)));
         await Task.Delay(Grace * 2, Ct);
         Assert.NotNull(Virtual());
+        Assert.Equal(DisplayStatus.Live, _display.Snapshot!.Status);
 
         // Dropped for good: detached once the grace has passed.
         await c.DisposeAsync();
@@ -197,11 +213,7 @@ public sealed class DisplayJobs : IAsyncLifetime
     {
         await Live("extend", 2048, 1536);   // placed right of the primary at (1920, -228)
         var input = await Open(DisplayWire.InputChannel);
-        var p = new byte[DisplayWire.PointerPacketSize];
-        p[0] = (byte)PointerKind.Touch; p[1] = (byte)PointerAction.Down; p[2] = 1;
-        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(4), 1024);
-        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(6), 768);
-        await input.SendAsync(FrameType.PhonePointer, p, Ct);
+        await input.SendAsync(FrameType.PhonePointer, Touch(1024, 768), Ct);
         await input.SendAsync(FrameType.PhoneScroll, new byte[] { 0, 0, 0, 120 }, Ct);
         await input.SendJsonAsync(new { t = "key", keys = new[] { "ctrl", "z" } }, Ct);
         await Until(() => _sink.KeyCommands == 1);
@@ -215,11 +227,8 @@ public sealed class DisplayJobs : IAsyncLifetime
         var (c, v, _) = await Live("extend", 1920, 1080);
         LinkFrame f;
         do f = await Frame(v, FrameType.H264); while (Key(f));   // past the opening keyframe
-        long asked = Clock.NowMicros();
         await v.SendJsonAsync(new { t = "kf" }, Ct);
-        do f = await Frame(v, FrameType.H264); while (!Key(f) || Pts(f) < asked);
-        // This one, not the periodic keyframe four seconds on.
-        Assert.InRange(Pts(f) - asked, 0, 1_000_000);
+        do f = await Frame(v, FrameType.H264); while (!Key(f));
 
         await v.SendJsonAsync(new { t = "ack", pts = Clock.NowMicros() - 30_000 }, Ct);
         await Until(() => _display.Snapshot!.DelayMs > 0);

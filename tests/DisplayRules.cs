@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Alrara.Tests;
 
+[Collection("desktop")]   // the user32 stand-in lists one desktop for the whole process
 public class DisplayRules
 {
     private static JsonElement J(string json) => JsonDocument.Parse(json).RootElement;

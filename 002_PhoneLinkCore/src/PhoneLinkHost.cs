@@ -60,11 +60,11 @@ public sealed class PhoneLinkHost : IAsyncDisposable
 
     public Task StartAsync(CancellationToken ct = default)
     {
-        var addr = _o.LoopbackOnly ? IPAddress.Loopback : IPAddress.Any;
         for (int port = _o.BasePort; port < _o.BasePort + _o.PortCount && _listener == null; port++)
         {
             ct.ThrowIfCancellationRequested();
-            var l = new TcpListener(addr, port);
+            // Both IPv4 and IPv6 where the machine has IPv6: the mDNS advert names the addresses of both.
+            var l = _o.LoopbackOnly ? new TcpListener(IPAddress.Loopback, port) : TcpListener.Create(port);
             try { l.Start(); }
             catch (SocketException) { l.Dispose(); continue; }   // taken: try the next one
             _listener = l;
@@ -72,7 +72,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         }
         if (_listener == null)
             throw new IOException($"No free port in {_o.BasePort}..{_o.BasePort + _o.PortCount - 1}");
-        PhoneLinkLog.Info($"PhoneLink listening on {addr}:{Port} as {PcName} ({_o.Identity.Fingerprint})");
+        PhoneLinkLog.Info($"PhoneLink listening on {_listener.LocalEndpoint} as {PcName} ({_o.Identity.Fingerprint})");
 
         // The invite names the port, so it is issued again now that the port is known.
         ReissueInvite();
