@@ -3,9 +3,8 @@ using System.Text.Json;
 namespace Alrara.Display.Protocol;
 
 /// <summary>
-/// What the tablet asked for in display.start / display.set. Parse never throws: a missing or bad
-/// field keeps the current value (or the default), and geometry is clamped to what
-/// VddSettings.Build accepts, so an odd request cannot fail the driver write.
+/// What the tablet asked for in display.start / display.set. A missing or bad field keeps the
+/// current value (or the default).
 /// </summary>
 public sealed record DisplayRequest
 {
@@ -42,7 +41,6 @@ public sealed record DisplayRequest
     public static DisplayRequest Parse(JsonElement m, DisplayRequest? current = null)
     {
         var r = current ?? new DisplayRequest();
-        if (m.ValueKind != JsonValueKind.Object) return r;
         if (Get(m, "session", JsonValueKind.String) is { } s) r = r with { Session = s.GetString() };
         switch (Get(m, "mode", JsonValueKind.String)?.GetString())
         {
@@ -63,11 +61,10 @@ public sealed record DisplayRequest
         if (Get(m, "size", JsonValueKind.Array) is { } size && size.GetArrayLength() == 2
             && size[0].ValueKind == JsonValueKind.Number && size[0].TryGetInt32(out int w)
             && size[1].ValueKind == JsonValueKind.Number && size[1].TryGetInt32(out int h))
-            r = r with { Width = Math.Clamp(w, 320, 7680), Height = Math.Clamp(h, 240, 4320) };
-        if (Int(m, "hz") is int hz) r = r with { Hz = Math.Clamp(hz, 24, 240) };
+            r = r with { Width = w, Height = h };
+        if (Int(m, "hz") is int hz) r = r with { Hz = hz };
         if (Int(m, "dpi") is int dpi && dpi > 0) r = r with { Dpi = dpi };
-        // 256 is the most contacts Windows touch injection takes.
-        if (Int(m, "maxContacts") is int mc && mc > 0) r = r with { MaxContacts = Math.Min(mc, 256) };
+        if (Int(m, "maxContacts") is int mc && mc > 0) r = r with { MaxContacts = mc };
         if (Int(m, "bitrateKbps") is int kbps && kbps > 0) r = r with { RequestedKbps = kbps };
         if (m.TryGetProperty("audio", out var a) && a.ValueKind is JsonValueKind.True or JsonValueKind.False)
             r = r with { Audio = a.GetBoolean() };

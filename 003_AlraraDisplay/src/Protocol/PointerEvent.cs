@@ -16,7 +16,7 @@ public enum PointerButtons : byte { None = 0, Barrel = 1, Eraser = 2 }
 ///  0 u8   kind        0 touch, 1 pen, 2 mouse
 ///  1 u8   action      0 down, 1 move, 2 up, 3 cancel, 4 hover, 5 hover exit
 ///  2 u8   pointer id  the tablet's contact id (touch: one per finger)
-///  3 u8   buttons     bit 0 barrel, bit 1 eraser (other bits ignored)
+///  3 u8   buttons     bit 0 barrel, bit 1 eraser
 ///  4 u16  x           picture pixels (the video frame's coordinate space)
 ///  6 u16  y
 ///  8 u16  pressure    0..1024 (Windows' pen/touch pressure range; 0 = not reported)
@@ -26,8 +26,7 @@ public enum PointerButtons : byte { None = 0, Barrel = 1, Eraser = 2 }
 /// 16 u16  size        touch contact diameter in picture pixels (0 = not reported)
 /// 18 u16  reserved    sent as 0
 /// </code>
-/// A longer payload is accepted (the extra bytes are ignored); a shorter one or an unknown
-/// kind/action is rejected.
+/// A longer payload is accepted (the extra bytes are ignored); a shorter one is rejected.
 /// </summary>
 public readonly record struct PointerEvent(PointerKind Kind, PointerAction Action, int PointerId,
     PointerButtons Buttons, int X, int Y, int Pressure, int TiltX, int TiltY, int Orientation, int Size)
@@ -35,13 +34,12 @@ public readonly record struct PointerEvent(PointerKind Kind, PointerAction Actio
     public static bool TryParse(ReadOnlySpan<byte> p, out PointerEvent e)
     {
         e = default;
-        if (p.Length < DisplayWire.PointerPacketSize || p[0] > (byte)PointerKind.Mouse
-            || p[1] > (byte)PointerAction.HoverExit) return false;
-        e = new PointerEvent((PointerKind)p[0], (PointerAction)p[1], p[2], (PointerButtons)(p[3] & 3),
+        if (p.Length < DisplayWire.PointerPacketSize) return false;
+        e = new PointerEvent((PointerKind)p[0], (PointerAction)p[1], p[2], (PointerButtons)p[3],
             BinaryPrimitives.ReadUInt16BigEndian(p[4..]), BinaryPrimitives.ReadUInt16BigEndian(p[6..]),
-            Math.Min(1024, (int)BinaryPrimitives.ReadUInt16BigEndian(p[8..])),
+            BinaryPrimitives.ReadUInt16BigEndian(p[8..]),
             BinaryPrimitives.ReadInt16BigEndian(p[10..]), BinaryPrimitives.ReadInt16BigEndian(p[12..]),
-            BinaryPrimitives.ReadUInt16BigEndian(p[14..]) % 360, BinaryPrimitives.ReadUInt16BigEndian(p[16..]));
+            BinaryPrimitives.ReadUInt16BigEndian(p[14..]), BinaryPrimitives.ReadUInt16BigEndian(p[16..]));
         return true;
     }
 }

@@ -20,7 +20,6 @@ public sealed class TrayIcon : IDisposable
             ContextMenuStrip = menu,
             Visible = true,
         };
-        _icon.DoubleClick += (_, _) => window.ShowAndActivate();
     }
 
     /// <summary>Told once, the first time the window is closed: closing only hides it.</summary>
