@@ -59,7 +59,6 @@ public sealed class CaptureSession : IDisposable
         long interval = 1_000_000 / _o.Fps;
         // The bitrate spread over the frames of a second; a keyframe is four times that.
         int frameBytes = Math.Max(64, (int)((long)_o.BitrateKbps * 1000 / 8 / _o.Fps));
-        var rng = new Random();
         long next = Clock.NowMicros(), windowStart = next, bytes = 0, encodeMicros = 0;
         int frames = 0;
         while (!_stop.IsSet)
@@ -75,14 +74,13 @@ public sealed class CaptureSession : IDisposable
             var au = new byte[5 + (key ? 4 * frameBytes : frameBytes)];
             au[3] = 1;                                 // start code 00 00 00 01
             au[4] = key ? (byte)0x65 : (byte)0x41;     // nal_ref_idc 3 / 2, type 5 (IDR) / 1 (slice)
-            rng.NextBytes(au.AsSpan(5));
-            // No zero bytes in the body, so no start code can appear inside the NAL.
-            for (int i = 5; i < au.Length; i++) if (au[i] == 0) au[i] = 0x80;
+            // Filler with no zero bytes, so no start code can appear inside the NAL.
+            au.AsSpan(5).Fill(0x80);
             int flags = key ? DisplayWire.FlagKeyframe : 0;
             byte[] payload = DisplayWire.VideoFramePayload(pts, flags, au);
             long took = Clock.NowMicros() - pts;
 
-            try { _onFrame(new EncodedFrame(payload, flags, pts, took)); }
+            try { _onFrame(new EncodedFrame(payload, flags, took)); }
             catch (Exception e) { s_lastError = "capture: frame callback failed: " + e.Message; return; }
 
             frames++; bytes += au.Length; encodeMicros += took;

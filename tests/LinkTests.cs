@@ -24,7 +24,7 @@ public sealed class LinkTests : IAsyncLifetime
 
         public async Task OnChannelAsync(PeerContext peer, LinkChannel channel, CancellationToken ct)
         {
-            Channel.TrySetResult($"{channel.Name}/{channel.Session}/{channel.Peer.Id}");
+            Channel.TrySetResult($"{channel.Name}/{channel.Session}/{peer.Id}");
             // Echo one frame back as video.
             var f = await channel.ReadAsync(ct);
             await channel.SendAsync(FrameType.H264, f!.Value.Payload, ct);
@@ -84,15 +84,10 @@ public sealed class LinkTests : IAsyncLifetime
         host.PairingFinished += r => finished.TrySetResult(r);
         host.PeerConnected += p => connected.TrySetResult(p);
 
-        var s = await Connect();
+        var s = await Pair();
         Assert.False(s.PcHello.GetProperty("paired").GetBoolean());
         Assert.Equal(1, s.PcHello.GetProperty("caps").GetProperty("display").GetInt32());
-        // The user reads the code on the PC and types it on the tablet.
-        var code = (await asked.Task.WaitAsync(_cts.Token)).Code;
-        Assert.Matches("^[0-9]{6}$", code);
-        await s.Connection.SendJsonAsync(new { t = "pair.confirm", proof = PhoneLinkCrypto.Proof(code, s.Nonce, s.PcNonce) });
-
-        Assert.Equal("pair.ok", LinkConnection.TypeOf(await WaitFor(s, "pair.ok")));
+        Assert.Matches("^[0-9]{6}$", (await asked.Task.WaitAsync(_cts.Token)).Code);
         Assert.Equal(PairingOutcome.Completed, (await finished.Task.WaitAsync(_cts.Token)).Outcome);
         Assert.Equal(_tablet.Fingerprint, (await connected.Task.WaitAsync(_cts.Token)).Id);
         Assert.True(_pins.Contains(_tablet.Fingerprint));
@@ -126,7 +121,7 @@ public sealed class LinkTests : IAsyncLifetime
         // Unpinned now, and the window is closed: refused.
         var again = await Connect();
         Assert.False(again.PcHello.GetProperty("paired").GetBoolean());
-        Assert.Equal("closed", (await WaitFor(again, "pair.ok")).GetProperty("reason").GetString());
+        Assert.Equal("closed", (await WaitFor(again, "pair.failed")).GetProperty("reason").GetString());
     }
 
     [Fact]
@@ -142,17 +137,17 @@ public sealed class LinkTests : IAsyncLifetime
 
         var s = await Connect();
         await s.Connection.SendJsonAsync(new { t = "pair.confirm", proof = PhoneLinkCrypto.Proof("000000", s.Nonce, s.PcNonce) });
-        Assert.Equal("wrong_code", (await WaitFor(s, "pair.ok")).GetProperty("reason").GetString());
+        Assert.Equal("wrong_code", (await WaitFor(s, "pair.failed")).GetProperty("reason").GetString());
         // The PC ends the link after a refusal.
         Assert.Null(await s.Connection.ReadAsync(_cts.Token));
 
         deny = true;
         s = await Connect();
-        Assert.Equal("denied", (await WaitFor(s, "pair.ok")).GetProperty("reason").GetString());
+        Assert.Equal("denied", (await WaitFor(s, "pair.failed")).GetProperty("reason").GetString());
 
         deny = false;
         s = await Connect();
-        Assert.Equal("timeout", (await WaitFor(s, "pair.ok")).GetProperty("reason").GetString());
+        Assert.Equal("timeout", (await WaitFor(s, "pair.failed")).GetProperty("reason").GetString());
 
         await allThree.Task.WaitAsync(_cts.Token);
         lock (finished) Assert.Equal([PairingOutcome.WrongCode, PairingOutcome.Denied, PairingOutcome.TimedOut], finished);
@@ -211,7 +206,7 @@ public sealed class LinkTests : IAsyncLifetime
         static byte[] Header(int len) { var h = new byte[5]; h[0] = 1; BinaryPrimitives.WriteInt32BigEndian(h.AsSpan(1), len); return h; }
         static LinkConnection Over(byte[] bytes) => new(new MemoryStream(bytes), "x");
 
-        await Assert.ThrowsAnyAsync<IOException>(() => Over(Header(16 * 1024 * 1024 + 1)).ReadAsync());
+        await Assert.ThrowsAnyAsync<IOException>(() => Over(Header(LinkConnection.MaxPayload + 1)).ReadAsync());
         await Assert.ThrowsAnyAsync<IOException>(() => Over([.. Header(10), 1, 2, 3]).ReadAsync());
         await Assert.ThrowsAnyAsync<IOException>(() => Over([1, 0, 0]).ReadAsync());
 

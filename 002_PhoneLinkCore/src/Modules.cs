@@ -45,7 +45,7 @@ public sealed class PeerContext
     public string Id { get; }
     public string Name { get; }
     public LinkTransport Transport { get; }
-    public bool IsConnected { get; internal set; } = true;
+    public bool IsConnected => !Token.IsCancellationRequested;
     /// <summary>Cancelled when the peer disconnects.</summary>
     public CancellationToken Token { get; }
     /// <summary>Round trip of the last ping, in microseconds (0 until the first pong).</summary>
@@ -72,17 +72,15 @@ public sealed class LinkChannel
 {
     private readonly LinkConnection _conn;
 
-    internal LinkChannel(string name, string? session, PeerContext peer, LinkConnection conn)
+    internal LinkChannel(string name, string? session, LinkConnection conn)
     {
         Name = name;
         Session = session;
-        Peer = peer;
         _conn = conn;
     }
 
     public string Name { get; }
     public string? Session { get; }
-    public PeerContext Peer { get; }
 
     public Task<LinkFrame?> ReadAsync(CancellationToken ct = default) => _conn.ReadAsync(ct);
 

@@ -8,6 +8,9 @@ public static class PhoneLinkCrypto
 {
     public static byte[] NewNonce() => RandomNumberGenerator.GetBytes(16);
 
+    /// <summary>A six-digit pairing code, leading zeros kept.</summary>
+    internal static string NewCode() => RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
+
     /// <summary>The tablet's proof that its user typed the code: HMAC-SHA256 keyed by the code over both nonces.</summary>
     public static string Proof(string code, byte[] tabletNonce, byte[] pcNonce) =>
         Base64Url.Encode(HMACSHA256.HashData(Encoding.UTF8.GetBytes(code), Concat(tabletNonce, pcNonce)));

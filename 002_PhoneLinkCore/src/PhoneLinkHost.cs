@@ -211,6 +211,10 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         var tabletNonce = Base64Url.Decode(hello.GetProperty("nonce").GetString()!);
         var pcNonce = PhoneLinkCrypto.NewNonce();
         bool paired = _o.Pins.Contains(fp);
+        // A reconnecting tablet replaces its stale link. The old link's disconnect steps run and its
+        // channels end before the hello, so neither the modules nor a channel opened on the hello
+        // meet the old link in the new one's place.
+        if (_peers.TryGetValue(fp, out var stale)) { stale.Drop(); await stale.Ended.Task.WaitAsync(ct).ConfigureAwait(false); }
 
         var caps = new Dictionary<string, int>();
         foreach (var m in _o.Modules)
@@ -240,7 +244,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     private async Task<bool> PairAsync(LinkConnection conn, string fp, string name, byte[] tabletNonce, byte[] pcNonce, CancellationToken ct)
     {
         // A fresh random code that only the PC shows: the proof then shows that the tablet's user read it.
-        var code = System.Security.Cryptography.RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
+        var code = PhoneLinkCrypto.NewCode();
         var req = new PairingRequest(fp, name, code);
         PhoneLinkLog.Info($"link: pairing request from {name}");
         PairingRequested?.Invoke(req);
@@ -255,7 +259,8 @@ public sealed class PhoneLinkHost : IAsyncDisposable
                 var f = await conn.ReadAsync(limit.Token).ConfigureAwait(false);
                 if (f is null) break;
                 if (f.Value.Type != FrameType.Control) continue;
-                var o = LinkConnection.ParseJson(f.Value.Payload);
+                JsonElement o;
+                try { o = LinkConnection.ParseJson(f.Value.Payload); } catch (JsonException) { continue; }
                 if (LinkConnection.TypeOf(o) != "pair.confirm") continue;
                 var proof = o.TryGetProperty("proof", out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() : null;
                 outcome = !PhoneLinkCrypto.ProofMatches(PhoneLinkCrypto.Proof(code, tabletNonce, pcNonce), proof) ? PairingOutcome.WrongCode
@@ -304,9 +309,6 @@ public sealed class PhoneLinkHost : IAsyncDisposable
 
     private async Task RunPeerAsync(LinkConnection conn, string fp, string name, LinkTransport transport, CancellationToken ct)
     {
-        // A reconnecting tablet replaces its stale link. The old link's disconnect steps run and its
-        // channels end first, so the modules see the new link only after the old one has gone.
-        if (_peers.TryGetValue(fp, out var stale)) { stale.Drop(); await stale.Ended.Task.WaitAsync(ct).ConfigureAwait(false); }
         var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var peer = new PeerContext(fp, name, transport, conn, cts);
         _peers.AddOrUpdate(fp, peer, (_, old) => { old.Drop(); return peer; });
@@ -337,7 +339,6 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         }
         finally
         {
-            peer.IsConnected = false;
             cts.Cancel();
             _peers.TryRemove(new KeyValuePair<string, PeerContext>(fp, peer));
             PhoneLinkLog.Info($"link: {name} disconnected");
@@ -410,7 +411,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         using var reg = peer.Token.Register(() => _ = conn.DisposeAsync().AsTask());
         try
         {
-            var run = module.OnChannelAsync(peer, new LinkChannel(ch, session, peer, conn), peer.Token);
+            var run = module.OnChannelAsync(peer, new LinkChannel(ch, session, conn), peer.Token);
             lock (peer.Channels) peer.Channels.Add(run);
             await run.ConfigureAwait(false);
         }

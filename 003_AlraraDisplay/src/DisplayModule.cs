@@ -397,7 +397,7 @@ public sealed partial class DisplayModule : IPhoneLinkModule, IPhoneLinkMessageH
         }
         // Cleared only when this channel is still the one in use, so a newer channel is not
         // dropped.
-        finally { if (_active?.Video == ch) _active.Video = null; }
+        finally { var a = _active; if (a?.Video == ch) a.Video = null; }
     }
 
     private async Task RunInputChannelAsync(PeerContext peer, LinkChannel ch, CancellationToken ct)

@@ -19,7 +19,7 @@ public sealed class CaptureOptions
 
 /// <summary>One encoded access unit, already framed for the wire:
 /// Payload = DisplayWire.VideoFramePayload(pts, Flags, access unit).</summary>
-public sealed record EncodedFrame(byte[] Payload, int Flags, long PtsMicros, long EncodeMicros);
+public sealed record EncodedFrame(byte[] Payload, int Flags, long EncodeMicros);
 
 /// <summary>The capture pipeline's last full second.</summary>
 public struct SwStats
@@ -34,4 +34,4 @@ public struct SwStats
     public int Hardware;
 }
 
-public sealed class CaptureException(string message, Exception? inner = null) : Exception(message, inner);
+public sealed class CaptureException(string message) : Exception(message);

@@ -11,7 +11,7 @@ public sealed class EncoderWatchdog
     public const string EnvironmentVariable = "ALRARA_ENCODER_WATCHDOG";
     public const int Window = 90;
 
-    private readonly long[] _samples = new long[Window];
+    private readonly long[] _samples = new long[Window], _sorted = new long[Window];
     private int _count, _next;
     private bool _tripped;
 
@@ -32,9 +32,9 @@ public sealed class EncoderWatchdog
         _next = (_next + 1) % Window;
         if (_count < Window) _count++;
         if (_tripped || _count < Window) return false;
-        var sorted = (long[])_samples.Clone();
-        Array.Sort(sorted);
-        LastMedianMicros = sorted[Window / 2];
+        _samples.CopyTo(_sorted, 0);
+        Array.Sort(_sorted);
+        LastMedianMicros = _sorted[Window / 2];
         return _tripped = LastMedianMicros > ThresholdMicros;
     }
 }

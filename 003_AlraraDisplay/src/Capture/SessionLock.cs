@@ -20,6 +20,6 @@ public static class SessionLock
     }
 
     private const uint DESKTOP_SWITCHDESKTOP = 0x0100;
-    [DllImport("user32.dll", SetLastError = true)] private static extern nint OpenInputDesktop(uint flags, bool inherit, uint access);
+    [DllImport("user32.dll")] private static extern nint OpenInputDesktop(uint flags, bool inherit, uint access);
     [DllImport("user32.dll")] private static extern bool CloseDesktop(nint desktop);
 }

@@ -33,21 +33,20 @@ public sealed class AlraraService : IAsyncDisposable
     public PinStore Pins { get; private set; } = null!;
     public PhoneLinkHost Link { get; private set; } = null!;
     public DisplayModule Display { get; private set; } = null!;
-    public string Folder { get; private set; } = "";
 
     public bool FirewallOk { get; private set; }
     public event Action? FirewallChanged;
 
     public async Task StartAsync()
     {
-        Folder = ProfileDir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Alrara");
-        Directory.CreateDirectory(Folder);
-        PhoneLinkLog.FilePath = Path.Combine(Folder, "alrara.log");
-        PhoneLinkLog.Info($"Alrara {Version} starting, profile {Folder}");
+        var folder = ProfileDir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Alrara");
+        Directory.CreateDirectory(folder);
+        PhoneLinkLog.FilePath = Path.Combine(folder, "alrara.log");
+        PhoneLinkLog.Info($"Alrara {Version} starting, profile {folder}");
 
-        var identity = DeviceIdentity.LoadOrCreate(Path.Combine(Folder, "identity.pfx"), Environment.MachineName);
-        Pins = new PinStore(Path.Combine(Folder, "pins.json"));
-        Settings = Settings.Load(Path.Combine(Folder, "settings.json"));
+        var identity = DeviceIdentity.LoadOrCreate(Path.Combine(folder, "identity.pfx"), Environment.MachineName);
+        Pins = new PinStore(Path.Combine(folder, "pins.json"));
+        Settings = Settings.Load(Path.Combine(folder, "settings.json"));
         Display = new DisplayModule(options: new DisplayModuleOptions
         {
             InjectInput = !NoInject,
@@ -184,7 +183,7 @@ public sealed class AlraraService : IAsyncDisposable
         if (_cts.IsCancellationRequested || Display == null) return;
         _cts.Cancel();
         // The USB loop ends at its next pause. ConfigureAwait(false): App.OnExit waits on this from the UI thread.
-        if (Link != null) await Link.DisposeAsync().ConfigureAwait(false);
+        await Link.DisposeAsync().ConfigureAwait(false);
         // Detaches a virtual monitor still showing, so none is left behind.
         Display.Dispose();
         PhoneLinkLog.Info("Alrara stopped");
