@@ -1,6 +1,8 @@
 using System.Buffers.Binary;
+using System.Text;
 using System.Text.Json;
 using Alrara.Display;
+using Alrara.Display.Audio;
 using Alrara.Display.Capture;
 using Alrara.Display.Input;
 using Alrara.Display.Protocol;
@@ -24,6 +26,10 @@ public sealed class DisplayJobs : IAsyncLifetime
     private readonly List<LinkConnection> _conns = [];
     private readonly DisplayModule _display;
     private readonly PhoneLinkHost _host;
+
+    // The test host blocks two pool threads; on a two-core machine the link's continuations would then
+    // wait up to a second for a new one, and the audio test would read that as the packets stopping.
+    static DisplayJobs() => ThreadPool.SetMinThreads(8, 8);
 
     public DisplayJobs()
     {
@@ -219,6 +225,30 @@ public sealed class DisplayJobs : IAsyncLifetime
         await Until(() => _sink.KeyCommands == 1);
         Assert.Equal((1, 1), (_sink.Pointers, _sink.Scrolls));
         Assert.Equal((2944, 540), _sink.LastDesktop);
+    }
+
+    [Fact]
+    public async Task Audio_streams_config_then_tone_packets_until_set_off()
+    {
+        var c = await Tablet();
+        await c.SendJsonAsync(new { t = "display.start", session = "s1", mode = "extend", size = new[] { 1600, 1000 }, audio = true }, Ct);
+        await State(c, "starting");
+        var a = await Open(DisplayWire.AudioChannel);
+        var cfg = (await a.ReadAsync(Ct))!.Value;
+        Assert.Equal(FrameType.StreamConfig, cfg.Type);
+        Assert.Equal(AudioLoopback.ConfigJson, Encoding.UTF8.GetString(cfg.Payload.Span));
+        var p = await Frame(a, FrameType.AudioData);
+        Assert.True(p.Payload.Length % 4 == 0 && p.Payload.Span.ContainsAnyExcept((byte)0));
+
+        // Off: the channel falls quiet once the packets in flight are read.
+        await c.SendJsonAsync(new { t = "display.set", audio = false }, Ct);
+        while (true)
+        {
+            using var quiet = CancellationTokenSource.CreateLinkedTokenSource(Ct);
+            quiet.CancelAfter(300);
+            try { await a.ReadAsync(quiet.Token); }
+            catch (OperationCanceledException) when (!Ct.IsCancellationRequested) { break; }
+        }
     }
 
     [Fact]
