@@ -133,8 +133,20 @@ internal static class PipeServer
         {
             // A fresh pipe instance is made for each client, at most 4 at once; the ACL gives
             // SYSTEM full control and interactive users read/write only.
-            var pipe = NamedPipeServerStreamAcl.Create("Alrara.DisplayService", PipeDirection.InOut, 4,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 1024, 1024, Security());
+            NamedPipeServerStream pipe;
+            try
+            {
+                pipe = NamedPipeServerStreamAcl.Create("Alrara.DisplayService", PipeDirection.InOut, 4,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 1024, 1024, Security());
+            }
+            catch (IOException)
+            {
+                // All 4 instances are in use: one frees when its client is done or dropped after
+                // 30 seconds, so the loop waits and tries again rather than ending.
+                try { await Task.Delay(TimeSpan.FromSeconds(1), ct).ConfigureAwait(false); }
+                catch (OperationCanceledException) { break; }
+                continue;
+            }
             // Cancellation disposes the instance that never got a client and ends the loop;
             // clients already connected keep running under their own token.
             try { await pipe.WaitForConnectionAsync(ct).ConfigureAwait(false); }

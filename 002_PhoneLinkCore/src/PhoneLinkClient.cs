@@ -58,10 +58,19 @@ public static class PhoneLinkClient
         string ch, string session, CancellationToken ct = default, int? id = null)
     {
         var conn = await Tls.ConnectAsync(host, port, phone, ct).ConfigureAwait(false);
-        if (id is { } cid)
-            await conn.SendJsonAsync(new { t = "open", ch, session, id = cid }, ct: ct).ConfigureAwait(false);
-        else
-            await conn.SendJsonAsync(new { t = "open", ch, session }, ct: ct).ConfigureAwait(false);
+        try
+        {
+            if (id is { } cid)
+                await conn.SendJsonAsync(new { t = "open", ch, session, id = cid }, ct: ct).ConfigureAwait(false);
+            else
+                await conn.SendJsonAsync(new { t = "open", ch, session }, ct: ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // As in ConnectAsync, a failed open leaves no half-open link behind.
+            await conn.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
         return conn;
     }
 
