@@ -1,4 +1,4 @@
-// STAND-IN for the WASAPI loopback capture of the default output device (src/Audio/AudioLoopback.cs),
+// STAND-IN for the WASAPI loopback capture of the default output device (Alrara.Display/Audio/AudioLoopback.cs),
 // which this machine lacks. It is compiled into Alrara.Display in its place where there is no Windows.
 // A device is always there: from Start until Dispose a thread hands the callback, about every 10 ms,
 // a packet of a 440 Hz tone as 48 kHz stereo 16-bit little-endian PCM holding the samples of the time
