@@ -80,7 +80,7 @@ public sealed partial class DisplayModule : IPhoneLinkModule, IPhoneLinkMessageH
         _audioAvailable = AudioLoopback.IsAvailable();
     }
 
-    public string CapabilityId => "display";
+    public string CapabilityId => DisplayWire.Capability;
     public int ProtocolVersion => 1;
     public IReadOnlyDictionary<string, int> ExtraCaps =>
         _audioAvailable ? new Dictionary<string, int> { ["audio"] = 1 } : new Dictionary<string, int>();
@@ -339,9 +339,9 @@ public sealed partial class DisplayModule : IPhoneLinkModule, IPhoneLinkMessageH
     {
         switch (channel.Name)
         {
-            case "display.video": await RunVideoChannelAsync(peer, channel, ct).ConfigureAwait(false); break;
-            case "display.input": await RunInputChannelAsync(peer, channel, ct).ConfigureAwait(false); break;
-            case "display.audio": await RunAudioChannelAsync(peer, channel, ct).ConfigureAwait(false); break;
+            case DisplayWire.VideoChannel: await RunVideoChannelAsync(peer, channel, ct).ConfigureAwait(false); break;
+            case DisplayWire.InputChannel: await RunInputChannelAsync(peer, channel, ct).ConfigureAwait(false); break;
+            case DisplayWire.AudioChannel: await RunAudioChannelAsync(peer, channel, ct).ConfigureAwait(false); break;
             default: PhoneLinkLog.Warn("display: unknown channel " + channel.Name); break;
         }
     }
@@ -553,7 +553,7 @@ public sealed partial class DisplayModule : IPhoneLinkModule, IPhoneLinkMessageH
             s.Status = DisplayStatus.Error;
             // Reason is "encoder" only when a CaptureException comes with a last error mentioning
             // the encoder; every other failure reports "capture".
-            s.Reason = (e as CaptureException) is { } ? (CaptureSession.LastError().Contains("encoder", StringComparison.OrdinalIgnoreCase) ? "encoder" : "capture") : "capture";
+            s.Reason = e is CaptureException ? (CaptureSession.LastError().Contains("encoder", StringComparison.OrdinalIgnoreCase) ? "encoder" : "capture") : "capture";
             await SendStateAsync(s).ConfigureAwait(false);
             return;
         }
@@ -585,10 +585,10 @@ public sealed partial class DisplayModule : IPhoneLinkModule, IPhoneLinkMessageH
             bool haveKey = false;
             await foreach (var f in reader.ReadAllAsync(ct).ConfigureAwait(false))
             {
-                // Flags bit 0 marks a keyframe. Frames before the first one are skipped because
+                // FlagKeyframe marks a keyframe. Frames before the first one are skipped because
                 // the phone's decoder cannot start from a P-frame; after a restart the capture's
                 // first keyframe opens the stream.
-                if (!haveKey && (f.Flags & 1) == 0) continue;   // wait for the first keyframe
+                if (!haveKey && (f.Flags & DisplayWire.FlagKeyframe) == 0) continue;   // wait for the first keyframe
                 haveKey = true;
                 await video.SendAsync(FrameType.H264, f.Payload, ct).ConfigureAwait(false);
             }

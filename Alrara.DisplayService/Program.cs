@@ -37,7 +37,7 @@ public static class Program
                         Console.Error.WriteLine("Not an .inf file: " + inf); return 2;
                     }
                     bool svcAlive = ServiceController.GetServices()
-                        .Any(s => s.ServiceName.Equals("AlraraDisplay", StringComparison.OrdinalIgnoreCase));
+                        .Any(s => s.ServiceName.Equals(ServiceProtocol.ServiceName, StringComparison.OrdinalIgnoreCase));
                     // Settings are written before the device is installed so the driver starts
                     // with 1920x1080 at 60 Hz; the last value is 1 only when the service is
                     // registered.
@@ -80,7 +80,7 @@ internal sealed class DisplayHelperService : ServiceBase
 
     public DisplayHelperService()
     {
-        ServiceName = "AlraraDisplay";
+        ServiceName = ServiceProtocol.ServiceName;
         CanStop = true;
         CanShutdown = true;
     }
@@ -120,10 +120,10 @@ internal static class PipeServer
         var sec = new PipeSecurity();
         sec.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
-            PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            PipeAccessRights.FullControl, AccessControlType.Allow));
         sec.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.InteractiveSid, null),
-            PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
+            PipeAccessRights.ReadWrite, AccessControlType.Allow));
         return sec;
     }
 
@@ -136,7 +136,7 @@ internal static class PipeServer
             NamedPipeServerStream pipe;
             try
             {
-                pipe = NamedPipeServerStreamAcl.Create("Alrara.DisplayService", PipeDirection.InOut, 4,
+                pipe = NamedPipeServerStreamAcl.Create(ServiceProtocol.PipeName, PipeDirection.InOut, 4,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 1024, 1024, Security());
             }
             catch (IOException)

@@ -152,7 +152,7 @@ public sealed class MttPipeDeviceControl : IDeviceControl
         string command, CancellationToken ct, bool expectReply = false)
     {
         using var pipe = new NamedPipeClientStream(
-            ".", "MTTVirtualDisplayPipe", PipeDirection.InOut, PipeOptions.Asynchronous);
+            ".", VddSettings.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         await pipe.ConnectAsync(1000, ct).ConfigureAwait(false);
         pipe.ReadMode = PipeTransmissionMode.Message;
         // The pipe takes the raw UTF-16LE bytes with no length prefix and no terminator; message
@@ -190,7 +190,7 @@ public static class DeviceSetup
     /// Matching is case-insensitive and accepts the ID with or without the Root prefix.
     /// </summary>
     public static bool IsVddHardwareId(IEnumerable<string> ids) =>
-        ids.Any(i => i.Equals(@"Root\MttVDD", StringComparison.OrdinalIgnoreCase)
+        ids.Any(i => i.Equals(VddSettings.HardwareId, StringComparison.OrdinalIgnoreCase)
                   || i.Equals("MttVDD", StringComparison.OrdinalIgnoreCase));
 
     public static DriverState Probe()
@@ -262,14 +262,14 @@ public static class DeviceSetup
                 // The hardware ID is written as REG_MULTI_SZ in UTF-16: each ID ends in one NUL
                 // and the list ends in a second, so this single-entry list is 11 characters plus
                 // two NULs, 26 bytes.
-                var id = Encoding.Unicode.GetBytes("Root\\MttVDD\0\0");
+                var id = Encoding.Unicode.GetBytes(VddSettings.HardwareId + "\0\0");
                 if (!SetupDiSetDeviceRegistryProperty(set, ref d, SPDRP_HARDWAREID, id, (uint)id.Length))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 if (!SetupDiCallClassInstaller(DIF_REGISTERDEVICE, set, ref d))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
             }
             // A required reboot is reported to the caller, never hidden.
-            if (!UpdateDriverForPlugAndPlayDevicesW(0, @"Root\MttVDD",
+            if (!UpdateDriverForPlugAndPlayDevicesW(0, VddSettings.HardwareId,
                     Path.GetFullPath(infPath), 1u, out var reboot))
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             // True means Windows reports that a reboot is needed to finish the install.
