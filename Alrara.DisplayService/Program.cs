@@ -36,17 +36,17 @@ public static class Program
                     {
                         Console.Error.WriteLine("Not an .inf file: " + inf); return 2;
                     }
-                    bool svcAlive = ServiceController.GetServices()
+                    bool serviceInstalled = ServiceController.GetServices()
                         .Any(s => s.ServiceName.Equals(ServiceProtocol.ServiceName, StringComparison.OrdinalIgnoreCase));
                     // Settings are written before the device is installed so the driver starts
                     // with 1920x1080 at 60 Hz; the last value is 1 only when the service is
                     // registered.
                     VddSettings.Write(VddSettings.SettingsDirectory(),
-                        VddSettings.Build(1920, 1080, 60, svcAlive ? 1 : 0));
+                        VddSettings.Build(1920, 1080, 60, serviceInstalled ? 1 : 0));
                     bool reboot = DeviceSetup.InstallDevice(inf);
                     // With the service present the freshly installed device is turned off, leaving
                     // the screen off until a client asks for it; a failure here is only reported.
-                    if (svcAlive)
+                    if (serviceInstalled)
                     {
                         try { DeviceSetup.Disable(); }
                         catch (Exception e) { Console.Error.WriteLine("disable after install: " + e.Message); }
