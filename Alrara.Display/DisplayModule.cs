@@ -56,7 +56,7 @@ public sealed partial class DisplayModule : IPhoneLinkModule, IPhoneLinkMessageH
         // per-second telemetry
         public double LastDecodeMs;
         public long FramesQueued, FramesDroppedNet;
-        public SwStats LastStats;
+        public CaptureStats LastStats;
         public readonly List<double> AckDelays = new();
         public int DelayMs;
     }

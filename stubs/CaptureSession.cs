@@ -19,14 +19,14 @@ public sealed class CaptureSession : IDisposable
     private readonly Thread _thread;
     private readonly ManualResetEventSlim _stop = new();
     private readonly object _statsLock = new();
-    private SwStats _stats;
+    private CaptureStats _stats;
     private volatile bool _keyframeWanted = true;
 
     private CaptureSession(CaptureOptions o, Action<EncodedFrame> onFrame)
     {
         _o = o;
         _onFrame = onFrame;
-        _stats = new SwStats { EncoderName = o.ForceSoftware ? "software (stand-in)" : "hardware (stand-in)", Hardware = o.ForceSoftware ? 0 : 1 };
+        _stats = new CaptureStats { EncoderName = o.ForceSoftware ? "software (stand-in)" : "hardware (stand-in)", Hardware = o.ForceSoftware ? 0 : 1 };
         _thread = new Thread(Run) { IsBackground = true, Name = "capture stand-in" };
     }
 
@@ -50,7 +50,7 @@ public sealed class CaptureSession : IDisposable
         throw new CaptureException(message);
     }
 
-    public SwStats Stats { get { lock (_statsLock) return _stats; } }
+    public CaptureStats Stats { get { lock (_statsLock) return _stats; } }
 
     public void RequestKeyframe() => _keyframeWanted = true;
 

@@ -22,7 +22,7 @@ public sealed class CaptureOptions
 public sealed record EncodedFrame(byte[] Payload, int Flags, long EncodeMicros);
 
 /// <summary>The capture pipeline's last full second.</summary>
-public struct SwStats
+public struct CaptureStats
 {
     public double EncodeFps;
     public double EncodeMsAvg;
