@@ -6,9 +6,9 @@ using Alrara.Host.Services;
 namespace Alrara.Host;
 
 /// <summary>Application lifetime: single instance, service wiring, tray handling.</summary>
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
-    private System.Threading.Mutex? _single;
+    private Mutex? _single;
     private EventWaitHandle? _showSignal;
 
     public static bool StartHidden;
@@ -25,7 +25,7 @@ public partial class App : System.Windows.Application
     public AlraraService Service { get; private set; } = null!;
     public TrayIcon? Tray { get; private set; }
 
-    public new static App Current => (App)System.Windows.Application.Current;
+    public new static App Current => (App)Application.Current;
 
     protected override async void OnStartup(StartupEventArgs e)
     {
@@ -53,7 +53,7 @@ public partial class App : System.Windows.Application
         // characters of a SHA-256 of the lowercased profile path, so paths differing only in case
         // share one. Without --profile the salt is empty. first is false when another process
         // already holds the mutex.
-        _single = new System.Threading.Mutex(true, @"Local\SecondScreen.Host.Single" + salt, out bool first);
+        _single = new Mutex(true, @"Local\SecondScreen.Host.Single" + salt, out bool first);
         _showSignal = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\SecondScreen.Host.Show" + salt);
         if (!first)
         {
@@ -69,7 +69,7 @@ public partial class App : System.Windows.Application
         {
             PhoneLinkLog.Error("start", ex);
             if (!Headless)
-                System.Windows.MessageBox.Show(ex.Message, "Alrara", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(ex.Message, "Alrara", MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown(1);
             return;
         }
@@ -84,7 +84,7 @@ public partial class App : System.Windows.Application
         // A non-numeric value is ignored. The delay continues on a pool thread, so quitting goes
         // through the dispatcher.
         if (GetArgValue("--exit-after") is { } exitSec && int.TryParse(exitSec, out int secs))
-            System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(secs)).ContinueWith(_ => Dispatcher.BeginInvoke(async () => await QuitAsync()));
+            Task.Delay(TimeSpan.FromSeconds(secs)).ContinueWith(_ => Dispatcher.BeginInvoke(async () => await QuitAsync()));
         if (Headless)
         {
             PhoneLinkLog.Info("Headless mode");
@@ -99,7 +99,7 @@ public partial class App : System.Windows.Application
         if (GetArgValue("--snapshot") is { } snap) window.SnapshotLoopAsync(snap);
 
         // a second launch signals us to surface the window
-        _ = System.Threading.Tasks.Task.Run(() =>
+        _ = Task.Run(() =>
         {
             // The event is auto-reset, so each Set wakes this loop once. The loop never ends, and
             // it runs on a pool thread, so the window call is marshalled to the dispatcher.
@@ -130,7 +130,7 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>Quit = stop the service and shut the application down.</summary>
-    public async System.Threading.Tasks.Task QuitAsync()
+    public async Task QuitAsync()
     {
         Tray?.Dispose();
         foreach (var w in Windows.OfType<MainWindow>()) w.AllowClose();

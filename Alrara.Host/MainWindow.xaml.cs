@@ -230,7 +230,7 @@ public partial class MainWindow : Window
                 Child = new TextBlock
                 {
                     Text = _pair.Code[i].ToString(), Style = (Style)FindResource("Readout"),
-                    FontSize = 28, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                    FontSize = 28, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
                 },
             };
             PairDigits.Children.Add(cell);
@@ -282,7 +282,7 @@ public partial class MainWindow : Window
         {
             _leds[i].Background = i < n ? signal : off;
             _leds[i].Effect = dark && i < n
-                ? new System.Windows.Media.Effects.DropShadowEffect { Color = (System.Windows.Media.Color)FindResource("SignalColor"), BlurRadius = 8, ShadowDepth = 0, Opacity = .55 }
+                ? new System.Windows.Media.Effects.DropShadowEffect { Color = (Color)FindResource("SignalColor"), BlurRadius = 8, ShadowDepth = 0, Opacity = .55 }
                 : null;
         }
 
@@ -359,8 +359,8 @@ public partial class MainWindow : Window
             {
                 Text = Localizer.Format("Live_PcLabel", Environment.MachineName),
                 Style = (Style)FindResource("Strong"), FontSize = 12.5,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
                 TextAlignment = TextAlignment.Center,
             },
         };
@@ -384,16 +384,16 @@ public partial class MainWindow : Window
         {
             Width = scTw, Height = scTh, CornerRadius = new CornerRadius(6),
             Background = (Brush)FindResource("SignalBrush"),
-            Cursor = System.Windows.Input.Cursors.SizeAll,
+            Cursor = Cursors.SizeAll,
             Child = new TextBlock
             {
                 Text = Localizer.Format("Live_TabletLabel", s.PeerName),
                 Foreground = (Brush)FindResource("OnSignalBrush"),
-                FontWeight = System.Windows.FontWeights.SemiBold,
+                FontWeight = FontWeights.SemiBold,
                 FontSize = 12, TextWrapping = TextWrapping.Wrap,
                 TextAlignment = TextAlignment.Center,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(4),
             },
         };

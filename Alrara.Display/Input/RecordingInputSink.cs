@@ -20,7 +20,7 @@ public sealed class RecordingInputSink : IInputSink
 
     public void Pointer(in PointerEvent e, CoordinateMapper map, int maxContacts)
     {
-        System.Threading.Interlocked.Increment(ref Pointers);
+        Interlocked.Increment(ref Pointers);
         LastPointer = e;
         // The mapping is the real one, so tests check the same desktop point live input would use.
         LastDesktop = map.ToDesktop(e.X, e.Y);
@@ -29,13 +29,13 @@ public sealed class RecordingInputSink : IInputSink
 
     public void Scroll(in ScrollEvent e)
     {
-        System.Threading.Interlocked.Increment(ref Scrolls);
+        Interlocked.Increment(ref Scrolls);
         Logged?.Invoke($"scroll {e.Dx},{e.Dy}");
     }
 
     public void Keys(KeyCommand cmd)
     {
-        System.Threading.Interlocked.Increment(ref KeyCommands);
+        Interlocked.Increment(ref KeyCommands);
         Logged?.Invoke("keys " + cmd.GetType().Name);
     }
 
